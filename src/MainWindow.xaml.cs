@@ -147,8 +147,7 @@ namespace activemonitor
         private void MakeInfo()
         {
             // Display bounds are paired with WMI monitors by enumeration position, assuming both
-            // lists come back in the same order; with more WMI monitors than screens,
-            // screens[index] throws.
+            // lists come back in the same order; WMI monitors beyond the screens are left out.
             var scope = new ManagementScope("\\\\.\\root\\wmi");
             var query = new SelectQuery("WmiMonitorID");
             var search = new ManagementObjectSearcher(scope, query);
@@ -169,6 +168,10 @@ namespace activemonitor
             int index = 0;
             foreach (ManagementObject m in searchResults)
             {
+                if (index >= screens.Length)
+                {
+                    break;
+                }
                 // A duplicate InstanceName makes Add throw.
                 _info.Add(m["InstanceName"] as string, new DisplayInfo()
                 {
@@ -253,8 +256,9 @@ namespace activemonitor
                     }
 
                     // An empty id means the pointer is outside every known display, and the
-                    // pointer staying on the same display does nothing.
-                    if (id != "" && _current != id)
+                    // pointer staying on the same display does nothing. A move while the worker is
+                    // busy is left to a later move, which still finds the display changed.
+                    if (id != "" && !_worker.IsBusy && _current != id)
                     {
                         {
                             // The primary display is never dimmed when the pointer leaves it.
@@ -264,23 +268,21 @@ namespace activemonitor
                                 // callbacks, so each run does only the work queued for it.
                                 _worker.DoWork += OffCurrent;
                                 _worker.RunWorkerCompleted += OnCompleteOffCurrent;
-                                _worker.RunWorkerAsync();
 
-                                // OffCurrent dims _current on the worker thread and then moves it
-                                // to this value.
-                                _currenttmp = id;
+                                // OffCurrent dims this display on the worker thread.
+                                _currenttmp = _current;
                             }
  
                         }
                         if (_info.ContainsKey(id) && _info[id].primary == false)
                         {
-                            // Set before the worker starts because OnCurrent reads _current to
-                            // pick the display to restore.
-                            _current = id;
                             _worker.DoWork += OnCurrent;
                             _worker.RunWorkerCompleted += OnCompleteOnCurrent;
-                            _worker.RunWorkerAsync();
                         }
+                        // Set before the worker starts because OnCurrent reads _current to
+                        // pick the display to restore; one run dims and restores.
+                        _current = id;
+                        _worker.RunWorkerAsync();
                     }
                 }
             }
@@ -292,8 +294,7 @@ namespace activemonitor
 
         void OffCurrent(object sender, DoWorkEventArgs e)
         {
-            SetBrightness(_current, 0);
-            _current = _currenttmp;
+            SetBrightness(_currenttmp, 0);
         }
 
         void OnCompleteOffCurrent(object sender, RunWorkerCompletedEventArgs e)

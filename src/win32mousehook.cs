@@ -36,7 +36,7 @@ namespace activemonitor
         /// The delegate is marshalled as a native function pointer, so this declaration sets the
         /// calling convention the hook procedure is called with.
         /// </summary>
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate IntPtr LowLevelMouseProc(Int32 nCode, IntPtr wParam, ref MSLLHOOKSTRUCT lParam);
 
         [DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
