@@ -30,7 +30,7 @@ namespace activemonitor
         }
         private Dictionary<string, DisplayInfo> _info = new Dictionary<string, DisplayInfo>();
         string _current = "";
-        string _currenttmp = "";
+        string _previous = "";
         BackgroundWorker _worker = new BackgroundWorker();
         ManualResetEvent _end_event = new ManualResetEvent(false);
         /// <summary>
@@ -82,13 +82,13 @@ namespace activemonitor
             // saved brightness it records.
             MakeInfo();
 
-            var mb = new System.Windows.Point(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y);
+            var pointer = new System.Windows.Point(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y);
             foreach (var d in _info)
             {
                 // Bounds are inclusive on both ends, so a point on a shared edge matches two
                 // displays and the later one in the dictionary wins.
-                if (mb.X >= d.Value.rect.X && mb.X <= (d.Value.rect.X + d.Value.rect.Width)
-                    && mb.Y >= d.Value.rect.Y && mb.Y <= (d.Value.rect.Y + d.Value.rect.Height))
+                if (pointer.X >= d.Value.rect.X && pointer.X <= (d.Value.rect.X + d.Value.rect.Width)
+                    && pointer.Y >= d.Value.rect.Y && pointer.Y <= (d.Value.rect.Y + d.Value.rect.Height))
                 {
                     _current = d.Key;
                 }
@@ -270,7 +270,7 @@ namespace activemonitor
                                 _worker.RunWorkerCompleted += OnCompleteOffCurrent;
 
                                 // OffCurrent dims this display on the worker thread.
-                                _currenttmp = _current;
+                                _previous = _current;
                             }
  
                         }
@@ -294,7 +294,7 @@ namespace activemonitor
 
         void OffCurrent(object sender, DoWorkEventArgs e)
         {
-            SetBrightness(_currenttmp, 0);
+            SetBrightness(_previous, 0);
         }
 
         void OnCompleteOffCurrent(object sender, RunWorkerCompletedEventArgs e)
