@@ -82,7 +82,7 @@ namespace activemonitor
             // saved brightness it records.
             MakeInfo();
 
-            var pointer = new System.Windows.Point(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y);
+            var pointer = System.Windows.Forms.Cursor.Position;
             foreach (var d in _info)
             {
                 // Bounds are inclusive on both ends, so a point on a shared edge matches two
@@ -177,7 +177,7 @@ namespace activemonitor
                 {
                     primary = screens[index].Primary,
                     brightness = GetBrightness(m["InstanceName"] as string),
-                    rect = new System.Drawing.Rectangle(screens[index].Bounds.X, screens[index].Bounds.Y, screens[index].Bounds.Width, screens[index].Bounds.Height)
+                    rect = screens[index].Bounds
                 });
                 ++index;
             }
