@@ -260,19 +260,16 @@ namespace activemonitor
                     // busy is left to a later move, which still finds the display changed.
                     if (id != "" && !_worker.IsBusy && _current != id)
                     {
+                        // The primary display is never dimmed when the pointer leaves it.
+                        if (_info.ContainsKey(_current) && _info[_current].primary == false)
                         {
-                            // The primary display is never dimmed when the pointer leaves it.
-                            if (_info.ContainsKey(_current) && _info[_current].primary == false)
-                            {
-                                // Handlers are attached per run and detached in the completion
-                                // callbacks, so each run does only the work queued for it.
-                                _worker.DoWork += OffCurrent;
-                                _worker.RunWorkerCompleted += OnCompleteOffCurrent;
+                            // Handlers are attached per run and detached in the completion
+                            // callbacks, so each run does only the work queued for it.
+                            _worker.DoWork += OffCurrent;
+                            _worker.RunWorkerCompleted += OnCompleteOffCurrent;
 
-                                // OffCurrent dims this display on the worker thread.
-                                _previous = _current;
-                            }
- 
+                            // OffCurrent dims this display on the worker thread.
+                            _previous = _current;
                         }
                         if (_info.ContainsKey(id) && _info[id].primary == false)
                         {
